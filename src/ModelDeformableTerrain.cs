@@ -131,9 +131,7 @@ public class ModelDeformableTerrain : AGXUnity.ScriptComponent
     {
         for (int i = 0; i < modifiedVertices.Count; i++)
         {
-            // Only positive slots are scanned, so an entry packed at x=0, y=0 and height 0 is
-            // ignored.
-            if (modifiedVertices[i] > 0)
+            if (modifiedVertices[i] >= 0)
             {
                 var compressedInfo = modifiedVertices[i];
 
@@ -177,7 +175,7 @@ public class ModelDeformableTerrain : AGXUnity.ScriptComponent
     {
         for (int i = 0; i < modifiedVertices.Count; i++)
         {
-            if (modifiedVertices[i] > 0)
+            if (modifiedVertices[i] >= 0)
             {
                 var newCompressedVertexInfo = modifiedVertices[i];
                 DecompressVertexInfo(newCompressedVertexInfo, out int newPosX, out int newPosY, out int newHeight);
@@ -187,7 +185,7 @@ public class ModelDeformableTerrain : AGXUnity.ScriptComponent
                 {
                     // The backup is assumed to fill from the front, so the first empty slot ends
                     // the search.
-                    if (backUpVertices[j] <= 0)
+                    if (backUpVertices[j] < 0)
                         break;
 
                     var prevCompressedVertexInfo = backUpVertices[j];
@@ -283,9 +281,8 @@ public class ModelDeformableTerrain : AGXUnity.ScriptComponent
 
     public void ClearBackupVertices()
     {
-        // This empties the list instead of resetting slots to -1, so the fixed-size buffer logic
-        // then sees no slots.
-        backUpVertices.Clear();
+        backupVerticesBufferIndex = 0;
+        InitilizeBackupVerticesList();
     }
 
     public float[,] GetOriginaTerrainHeights()

@@ -84,4 +84,31 @@ public class TerrainTests
         Engine.Step();
         Assert.Equal(new[] { 20 << 20 | 10, 21 << 20 | 10, 2 << 10 | 10 }, scene.TerrainSim.modifiedVertices.Take(3));
     }
+
+    [Fact]
+    public void AfterClearingTheBackupNewChangesFillItAndBSendsThem()
+    {
+        Scene.Set(scene.SyncManager, "frequency", 1000f);
+        Engine.Step();
+        scene.TerrainSim.ClearBackupVertices();
+        Dig(5, 3, 2.37f);
+        Engine.Step(KeyCode.B);
+        Engine.Step();
+        Assert.Equal(900, scene.TerrainSim.backUpVertices.Count);
+        Assert.Equal(2.3, Second.getHeight(new Vec2i(5, 3)), 5);
+    }
+
+    [Fact]
+    public void AVertexPackedToZeroIsAnEntryLikeAnyOther()
+    {
+        Scene.Set(scene.SyncManager, "frequency", 1000f);
+        Engine.Step();
+        Dig(0, 0, 0.05f);
+        Engine.Step();
+        Dig(0, 0, 0.07f);
+        Dig(5, 3, 2.37f);
+        Engine.Step();
+        Assert.Equal(new[] { 0, 5 << 20 | 3 << 10 | 23 }, scene.TerrainSim.backUpVertices.Where(slot => slot != -1));
+        Assert.Single(scene.TerrainSim.modifiedVertices, slot => slot == 0);
+    }
 }
