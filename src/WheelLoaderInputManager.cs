@@ -13,7 +13,7 @@ public class WheelLoaderInputManager : MonoBehaviour
 
     WheelLoaderDriveTrain wheelLoaderDriveTrain;
 
-    WheelLoaderXEController wheelLoaderController;
+    WheelLoaderController wheelLoaderController;
     XEGearBox gearBox;
     XEThrottle throttle;
 
@@ -27,7 +27,7 @@ public class WheelLoaderInputManager : MonoBehaviour
     {
         wheelLoaderInput = GetComponent<MockWheelLoaderInput>();
         wheelLoaderDriveTrain = GetComponent<WheelLoaderDriveTrain>();
-        wheelLoaderController = GetComponent<WheelLoaderXEController>();
+        wheelLoaderController = GetComponent<WheelLoaderController>();
         gearBox = GetComponent<XEGearBox>();
         throttle = GetComponent<XEThrottle>();
         brakes = GetComponent<XEBrakes>();

@@ -2,9 +2,11 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
+using AGXUnity;
 using MineSim;
 using SimuZen.Vehicles;
 using UnityEngine;
+using VehicleDynamics;
 using Zenject;
 
 /// <summary>
@@ -45,6 +47,7 @@ public static class Program
             Console.WriteLine("recent: " + Entries(scene.TerrainSim.modifiedVertices));
             Console.WriteLine("backup: " + Entries(scene.TerrainSim.backUpVertices));
             Console.WriteLine("second terrain changed: " + Changes(secondHeights, Heights(scene.TerrainPI)));
+            PrintLoader(scene);
         }
     }
 
@@ -65,12 +68,46 @@ public static class Program
                 scene.TerrainManager.SetTerrainHeights(int.Parse(words[1]), vertices);
                 Console.WriteLine($"applied {vertices.Count} vertices: " + string.Join(" ", vertices.Select(v => $"({v.posX},{v.posY})={v.height}")));
                 return true;
+            case "boom":
+                scene.Loader.NormalizedBoomSpeedCmd = float.Parse(words[1]);
+                scene.Remote(true);
+                return true;
+            case "bucket":
+                scene.Loader.NormalizedBucketSpeedCmd = float.Parse(words[1]);
+                scene.Remote(true);
+                return true;
+            case "cab":
+                scene.Remote(false);
+                return true;
             case "mass":
                 scene.ParticlesDetector.CallOnMassVariation(float.Parse(words[1]));
                 scene.BucketParticlesDetector.CallOnMassVariation(float.Parse(words[1]));
                 return true;
         }
         return false;
+    }
+
+    private static void PrintLoader(Scene scene)
+    {
+        var loader = scene.Loader;
+        var gearBox = loader.GetComponent<XEGearBox>();
+        var throttle = loader.GetComponent<XEThrottle>();
+        var brakes = loader.GetComponent<XEBrakes>();
+        var bucketRange = scene.BucketPrismatic.GetController<RangeController>().Range;
+        Console.WriteLine($"loader: engine {(loader.GetComponent<WheelLoaderDriveTrain>().IsEngineStarted() ? "on" : "off")}, gear {gearBox.Lever}{gearBox.Gear}, "
+            + $"throttle {throttle.NormalizedThrottle}{(throttle.IsThrottleLocked ? " locked" : "")}, brake {brakes.NormalizedBrake}, parking {brakes.ParkingBrake}, "
+            + $"clutch {loader.GetComponent<WheelLoaderDriveTrain>().Clutch}, controller {(loader.controllerEnabled ? "remote" : "cab")}");
+        Console.WriteLine($"  boom {Joint(scene.BoomPrismatic)}; bucket {Joint(scene.BucketPrismatic)}; BoomValue {loader.BoomValue:0.#}, BucketValue {loader.BucketValue:0.#}, "
+            + $"bucket range [{bucketRange.Min:0.###}, {bucketRange.Max:0.###}]");
+        Console.WriteLine($"  IsUnloadingPosition {loader.IsUnloadingPosition}, IsUnloading {loader.IsUnloading}, floating {loader.IsFloatingModeEnabled()}, "
+            + $"kickout boom {loader.KickoutBoomButtonActive} bucket {loader.KickoutBucketButtonActive}, hydraulic lock {loader.IsHydraulicLocked()}, steer {loader.GetNormalizedCurrentSteer():0.###}");
+    }
+
+    private static string Joint(Constraint joint)
+    {
+        var speed = joint.GetController<TargetSpeedController>();
+        var locker = joint.GetController<LockController>();
+        return $"{joint.GetCurrentAngle():0.###} speed {(speed.Enable ? speed.Speed.ToString("0.###") : "off")} lock {(locker.Enable && locker.enabled ? "on" : "off")} range {(joint.GetController<RangeController>().Enable ? "on" : "off")}";
     }
 
     private static float[,] Heights(Component terrain)

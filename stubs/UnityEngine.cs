@@ -187,6 +187,7 @@ namespace UnityEngine
         public static int Min(int a, int b) => Math.Min(a, b);
         public static int Max(int a, int b) => Math.Max(a, b);
         public static int Clamp(int value, int min, int max) => Math.Clamp(value, min, max);
+        public static int Abs(int value) => Math.Abs(value);
     }
 
     public enum KeyCode { A, B, C, D, E, F, G, H, I, J, K, L, M, N, O, P, Q, R, S, T, U, V, W, X, Y, Z, Alpha1, Alpha2, Alpha3, PageUp, PageDown }

@@ -106,6 +106,8 @@ namespace VehicleDynamics.AGX
         public override void InjectDependencies(IContainer container)
         {
             base.InjectDependencies(container);
+            _hydraulicLock = container.Get<IHydraulicLock>();
+            _singleHingeSteer = container.Get<SteerSingleHingeAGX>();
         }
 
         protected override void Start()
@@ -121,6 +123,7 @@ namespace VehicleDynamics.AGX
             // the controllers are null before that.
             if (_init == false) return;
             SetBucketRange();
+            UpdateKickout();
             
             // Test-scene input from the inspector sliders is used only when the normal controller
             // is disabled.
@@ -257,6 +260,88 @@ namespace VehicleDynamics.AGX
             _bucketActive = false;
         }
         
+        public bool KickoutBoomButtonActive { get; private set; }
+        public bool KickoutBucketButtonActive { get; private set; }
+        private float _kickoutBoomPos;
+        private float _kickoutBucketPos;
+        // 1 while a kickout raises the joint to its kept position, -1 while it lowers it, 0 otherwise.
+        private float _kickoutBoomDirection;
+        private float _kickoutBucketDirection;
+
+        public void SetKickoutBoomButtonActive(bool value)
+        {
+            KickoutBoomButtonActive = value;
+        }
+
+        public void SetKickoutBucketButtonActive(bool value)
+        {
+            KickoutBucketButtonActive = value;
+        }
+
+        public void SaveKickoutBoomPos()
+        {
+            _kickoutBoomPos = BoomPrismatic.GetCurrentAngle();
+        }
+
+        public void SaveKickoutBucketPos()
+        {
+            _kickoutBucketPos = BucketPrismatic.GetCurrentAngle();
+        }
+
+        public void ActivateKickoutBoomTopOrFloatingMode()
+        {
+            if (KickoutBoomButtonActive)
+                _kickoutBoomDirection = KickoutDirection(BoomPrismatic, _kickoutBoomPos, 1);
+            else
+                FloatingModeEnabled(true);
+        }
+
+        public void ActivateKickoutBoomBottomMode()
+        {
+            if (KickoutBoomButtonActive)
+                _kickoutBoomDirection = KickoutDirection(BoomPrismatic, _kickoutBoomPos, -1);
+        }
+
+        public void ActivateKickoutBucketTopOrFloatingMode()
+        {
+            if (KickoutBucketButtonActive)
+                _kickoutBucketDirection = KickoutDirection(BucketPrismatic, _kickoutBucketPos, 1);
+        }
+
+        public void ActivateKickoutBucketBottomMode()
+        {
+            if (KickoutBucketButtonActive)
+                _kickoutBucketDirection = KickoutDirection(BucketPrismatic, _kickoutBucketPos, -1);
+        }
+
+        /// <summary>
+        /// The direction towards the kept position, or 0 when the joint already stands there or past it.
+        /// </summary>
+        private float KickoutDirection(Constraint prismatic, float keptPosition, float direction)
+        {
+            return (keptPosition - prismatic.GetCurrentAngle()) * direction > 0 ? direction : 0;
+        }
+
+        private void UpdateKickout()
+        {
+            if (_kickoutBoomDirection != 0)
+            {
+                _kickoutBoomDirection = KickoutDirection(BoomPrismatic, _kickoutBoomPos, _kickoutBoomDirection);
+                if (_kickoutBoomDirection == 0)
+                    LockBoom();
+                else
+                    SetBoom(_kickoutBoomDirection * kickoutBoomSpeed);
+            }
+            if (_kickoutBucketDirection != 0)
+            {
+                _kickoutBucketDirection = KickoutDirection(BucketPrismatic, _kickoutBucketPos, _kickoutBucketDirection);
+                if (_kickoutBucketDirection == 0)
+                    LockBucket();
+                else
+                    SetBucket(_kickoutBucketDirection * kickoutBucketSpeed);
+            }
+        }
+
         public bool IsFloatingModeEnabled()
         {
             return FloatingMode;

@@ -1,0 +1,8 @@
+namespace VehicleDynamics.ComponentBasedModel
+{
+    /// <summary>How a machine's parts reach each other.</summary>
+    public interface IContainer
+    {
+        T Get<T>();
+    }
+}
