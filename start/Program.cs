@@ -90,13 +90,14 @@ public static class Program
     private static void PrintLoader(Scene scene)
     {
         var loader = scene.Loader;
+        var driveTrain = loader.GetComponent<WheelLoaderDriveTrain>();
         var gearBox = loader.GetComponent<XEGearBox>();
         var throttle = loader.GetComponent<XEThrottle>();
         var brakes = loader.GetComponent<XEBrakes>();
         var bucketRange = scene.BucketPrismatic.GetController<RangeController>().Range;
-        Console.WriteLine($"loader: engine {(loader.GetComponent<WheelLoaderDriveTrain>().IsEngineStarted() ? "on" : "off")}, gear {gearBox.Lever}{gearBox.Gear}, "
+        Console.WriteLine($"loader: engine {(driveTrain.IsEngineStarted() ? "on" : "off")}, gear {gearBox.Lever}{gearBox.Gear}, "
             + $"throttle {throttle.NormalizedThrottle}{(throttle.IsThrottleLocked ? " locked" : "")}, brake {brakes.NormalizedBrake}, parking {brakes.ParkingBrake}, "
-            + $"clutch {loader.GetComponent<WheelLoaderDriveTrain>().Clutch}, controller {(loader.controllerEnabled ? "remote" : "cab")}");
+            + $"clutch {driveTrain.Clutch}, controller {(loader.controllerEnabled ? "remote" : "cab")}");
         Console.WriteLine($"  boom {Joint(scene.BoomPrismatic)}; bucket {Joint(scene.BucketPrismatic)}; BoomValue {loader.BoomValue:0.#}, BucketValue {loader.BucketValue:0.#}, "
             + $"bucket range [{bucketRange.Min:0.###}, {bucketRange.Max:0.###}]");
         Console.WriteLine($"  IsUnloadingPosition {loader.IsUnloadingPosition}, IsUnloading {loader.IsUnloading}, floating {loader.IsFloatingModeEnabled()}, "

@@ -114,9 +114,8 @@ public class Scene
     /// <summary>Sets a serialized field, as loading the scene file does.</summary>
     public static void Set(object target, string field, object value)
     {
-        var type = target.GetType();
-        while (type.GetField(field, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic) == null)
-            type = type.BaseType;
-        type.GetField(field, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic).SetValue(target, value);
+        FieldInfo info;
+        for (var type = target.GetType(); (info = type.GetField(field, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic)) == null; type = type.BaseType) { }
+        info.SetValue(target, value);
     }
 }
