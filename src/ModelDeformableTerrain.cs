@@ -65,6 +65,12 @@ public class ModelDeformableTerrain : AGXUnity.ScriptComponent
         return true;
     }
 
+    protected override void OnDestroy()
+    {
+        AGXUnity.Simulation.Instance.StepCallbacks.SimulationPost -= OnPostStepForward;
+        base.OnDestroy();
+    }
+
     private void InitilizeModifiedVerticesList()
     {
         modifiedVerticesBufferIndex = 0;

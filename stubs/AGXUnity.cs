@@ -12,6 +12,8 @@ namespace AGXUnity
         protected virtual bool Initialize() => true;
 
         protected void Start() => Initialize();
+
+        protected virtual void OnDestroy() { }
     }
 
     public class StepCallbackFunctions
