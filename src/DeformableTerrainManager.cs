@@ -88,8 +88,8 @@ public class DeformableTerrainManager
     /// </summary>
     public static byte[] ConvertToByteArray(List<(int posX, int posY, float height)> modifiedVertices)
     {
-        int intSize = 4;    //sizeof(int);        
-        int floatSize = 4;  //sizeof(float);
+        int intSize = sizeof(int);
+        int floatSize = sizeof(float);
         int tupleSize = (intSize * 2) + floatSize; // Size of (x, y, height)
 
         byte[] byteArray = new byte[modifiedVertices.Count * tupleSize];
@@ -145,8 +145,8 @@ public class DeformableTerrainManager
 
     public static List<(int posX, int posY, float height)> ConvertToModifiedVertices(byte[] byteArray)
     {
-        int intSize = 4;    //sizeof(int);        
-        int floatSize = 4;  //sizeof(float);
+        int intSize = sizeof(int);
+        int floatSize = sizeof(float);
         int tupleSize = (intSize * 2) + floatSize; // Size of (x, y, height)
 
         // Trailing bytes that do not fill a whole entry are dropped.
@@ -167,8 +167,8 @@ public class DeformableTerrainManager
 
     public static long GetSizeOfModifiedVertices(List<(int posX, int posY, float height)> vertices)
     {
-        int intSize = 4;    //sizeof(int);        
-        int floatSize = 4;  //sizeof(float);
+        int intSize = sizeof(int);
+        int floatSize = sizeof(float);
         int tupleSize = (intSize * 2) + floatSize; // Size of (x, y, height)
 
         // Gives the size before compression, for example 100 vertices come to 1200 bytes.
